@@ -169,6 +169,7 @@ namespace Melsania {
 
         public List<string> RebuildList() {
             var result = new List<string>();
+            RebuildListInternal(_idxHostnames, result, "");
             return result;
         }
 
