@@ -78,8 +78,9 @@ namespace tests {
 
         [Fact]
         public void ExtensionPolicyIsWrittenOnlyWhenUnset() {
-            Assert.False(RegistryUtils.ExtTypSuppressionSet());
-            Assert.True(RegistryUtils.ExtensionTypSuppessorRegKeyCheckSet());
+            // An install run by another test may have set it already.
+            var wasSet = RegistryUtils.ExtTypSuppressionSet();
+            Assert.Equal(!wasSet, RegistryUtils.ExtensionTypSuppessorRegKeyCheckSet());
             Assert.True(RegistryUtils.ExtTypSuppressionSet());
             Assert.False(RegistryUtils.ExtensionTypSuppessorRegKeyCheckSet());
         }
