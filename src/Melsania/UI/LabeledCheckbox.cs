@@ -41,14 +41,7 @@ namespace Melsania.UI {
                 Image = status ? checkedImage : uncheckedImage
             };
             var labelX = checkedImage.Width + LabelSpacing;
-            _label = new Label {
-                AutoSize = false,
-                Font = new Font(fontFamily, LabelFontSizeEm),
-                Text = text,
-                TextAlign = ContentAlignment.MiddleLeft,
-                Location = new Point(labelX, 0),
-                Size = new Size(width - labelX, height)
-            };
+            _label = new CustomLabel(fontFamily, LabelFontSizeEm, text, new Point(labelX, 0), new Size(width - labelX, height));
             _box.Click += Toggle;
             _label.Click += Toggle;
             Controls.Add(_box);
