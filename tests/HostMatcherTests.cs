@@ -31,8 +31,8 @@ namespace tests {
             var matcher = new HostMatcher(new[] { "example.com", "b.example.com" });
 
             var matches = matcher.HostMatchesDataList("a.b.example.com");
-            Assert.Equal(2, matches.Count);
-            Assert.Equal("b.example.com", StringUtils.ReverseArray(matches[0].ReversedSubject.Substring(0, matches[0].Index + 1)));
+            Assert.Equal(new[] { "b.example.com", "example.com" },
+                matches.Select(m => StringUtils.ReverseArray(m.ReversedSubject.Substring(0, m.Index + 1))));
             Assert.Equal("example.com", matcher.GetMatch("x.example.com"));
             Assert.False(matcher.HostMatches("notexample.com"));
             Assert.False(matcher.HostMatches("example.co"));

@@ -31,12 +31,12 @@ namespace Melsania {
         }
 
         /// <summary>
-        /// Tries the name as given, then with "#" appended, so an entry stored with a leading "#"
+        /// Tries the name as given, then with a leading "#", so an entry stored with a leading "#"
         /// can match too. The "#" is stripped from the result. When nothing matches, the input
         /// comes back unchanged.
         /// </summary>
         public string GetMatch(string hostname) {
-            var hostnames = new string[] { hostname, hostname + "#" };
+            var hostnames = new string[] { hostname, "#" + hostname };
             foreach (var h in hostnames) {
                 var matchResult = HostMatchesData(h);
                 if (matchResult.Matches) {
@@ -216,8 +216,8 @@ namespace Melsania {
         }
         /// <summary>
         /// Walks the reversed name down the trie as far as it matches. When a '.' is reached at a
-        /// node that ends a stored host, that shorter host is kept as the wider match. Only the
-        /// last such host is kept.
+        /// node that ends a stored host, that shorter host is kept as the wider match, and each such
+        /// host keeps the one before it as its own wider match.
         /// </summary>
         private HostMatch MaxCommonIndex(String hostname) {
             HostMatch widerMatch = null;
@@ -235,7 +235,7 @@ namespace Melsania {
                         clonedMatchArray.Add(hostMatchArray[j]);
                     }
                     // i - 1 is the last character before the dot.
-                    widerMatch = new HostMatch(i - 1, clonedMatchArray, (Dictionary<char, Object>)rootCurrentLevel[HostMatchStopCharacter]);
+                    widerMatch = new HostMatch(i - 1, clonedMatchArray, (Dictionary<char, Object>)rootCurrentLevel[HostMatchStopCharacter], widerMatch);
                 }
                 if (!rootCurrentLevel.ContainsKey(ch)) {
                     break;
@@ -245,6 +245,10 @@ namespace Melsania {
                 matchIndex = i;
             }
             if (rootCurrentLevel.ContainsKey(HostMatchStopCharacter)) {
+                // The walk stopped at a dot after this same host, which is then already the wider match.
+                if (widerMatch != null && widerMatch.MatchIndex == matchIndex) {
+                    return widerMatch;
+                }
                 return new HostMatch(matchIndex, hostMatchArray, (Dictionary<char, Object>)rootCurrentLevel[HostMatchStopCharacter], widerMatch);
             }
             if (widerMatch != null) {
