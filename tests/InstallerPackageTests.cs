@@ -41,6 +41,7 @@ namespace tests {
 
         [Theory]
         [InlineData("../escape.txt")]
+        [InlineData("lib/../../escape.txt")]
         [InlineData("/etc/escape.txt")]
         public void RefusesEntriesOutsideTheTargetFolder(string entry) {
             var target = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());

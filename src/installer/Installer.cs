@@ -339,7 +339,7 @@ namespace installer
             }
             catch (Exception e)
             {
-                exceptions["draik"] = e;
+                exceptions["detsrk"] = e;
             }
 
             RemoveUninstallEntry();
@@ -950,6 +950,11 @@ namespace installer
                     }
 
                     var filePath = Path.Combine(targetFolder, entry.FilenameInZip);
+                    if (!Path.GetFullPath(filePath).StartsWith(Path.GetFullPath(targetFolder) + Path.DirectorySeparatorChar))
+                    {
+                        throw new Exception("Zip entry is outside the target folder " + entry.FilenameInZip);
+                    }
+
                     if (filePath.EndsWith("/"))
                     {
                         Directory.CreateDirectory(filePath);

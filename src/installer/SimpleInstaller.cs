@@ -175,15 +175,23 @@ namespace installer
                                 // error body never replaces the fallback text. Once the licence
                                 // page has been reached the text is left alone so it does not
                                 // change while being read.
-                                if (text.Length > 100 && !_licenseStateReached)
+                                if (text.Length > 100)
                                 {
-                                    // This write happens on the worker thread, not the UI thread;
-                                    // the lock only orders it against the fallback check in
-                                    // UI_SetupWindowLicense.
-                                    lock (_guiSynchronizeMutex)
+                                    // Once the window exists, the text is set on the UI thread,
+                                    // where the licence page flag is set too; the lock orders it
+                                    // against the fallback check in UI_SetupWindowLicense.
+                                    MethodInvoker setText = () =>
                                     {
-                                        _licenseTextBox.Text = text;
-                                    }
+                                        lock (_guiSynchronizeMutex)
+                                        {
+                                            if (!_licenseStateReached)
+                                                _licenseTextBox.Text = text;
+                                        }
+                                    };
+                                    if (InvokeRequired)
+                                        BeginInvoke(setText);
+                                    else
+                                        setText();
                                 }
                             }
                         }
@@ -198,8 +206,7 @@ namespace installer
 
         private void UpdateInstallLog(string level, string message, string rawLogMessage)
         {
-            // "hh" is the 12-hour clock with no AM/PM, so 14:05:09 is logged as 02:05:09.
-            var sb = new StringBuilder(DateTime.Now.ToString("hh:mm:ss"));
+            var sb = new StringBuilder(DateTime.Now.ToString("HH:mm:ss"));
             sb.Append(" [").Append(level).Append("] ").Append(message);
             InstallProgress.AppendText(Environment.NewLine);
             InstallProgress.AppendText(sb.ToString());

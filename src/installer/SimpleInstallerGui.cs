@@ -21,12 +21,12 @@ namespace installer
 
         private int GetInnerWidth()
         {
-            return this.ClientSize.Width + 10;
+            return this.ClientSize.Width;
         }
 
         private int GetInnerHeight()
         {
-            return this.ClientSize.Height + 10;
+            return this.ClientSize.Height;
         }
         #endregion
 
