@@ -273,7 +273,7 @@ namespace installer
             _licenseTextBox.Height = licenseRect.Height;
             _licenseTextBox.LinkClicked +=
                 (sender, args) => Process.Start(args.LinkText);
-            AddControlToState(_licenseTextBox, State.Licemse);
+            AddControlToState(_licenseTextBox, State.License);
 
             //Add Checkboxes
 
@@ -345,9 +345,9 @@ namespace installer
             _fontsControls.Add(cb3._label);
             _fontsControls.Add(cb1._label);
 
-            AddControlToState(cb1, State.Licemse);
-            AddControlToState(cb2, State.Licemse);
-            AddControlToState(cb3, State.Licemse);
+            AddControlToState(cb1, State.License);
+            AddControlToState(cb2, State.License);
+            AddControlToState(cb3, State.License);
         }
 
         private void SaveInstallPreferencesSilent()
@@ -372,7 +372,7 @@ namespace installer
             UiChangeSubtitle(e.State);
 
             // Sets the flag that stops a late licence download from overwriting the text.
-            if (e.State == State.Licemse)
+            if (e.State == State.License)
                 _licenseStateReached = true;
 
             if (e.State == State.Installing)
@@ -414,7 +414,7 @@ namespace installer
 
         private void UiChangeSubtitle(State state)
         {
-            HeaderLabel.Text = state == State.Licemse ? "Easy Ad Blocker - License Agreement" : "Easy Ad Blocker";
+            HeaderLabel.Text = state == State.License ? "Easy Ad Blocker - License Agreement" : "Easy Ad Blocker";
         }
 
         private void UiShowState(State s)

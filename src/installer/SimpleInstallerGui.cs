@@ -130,7 +130,7 @@ namespace installer
                 NextButtonStateTextMap[State.Installing] = "Next >";
                 // The "&" is doubled so the button shows a literal ampersand instead of treating
                 // the next letter as a mnemonic.
-                NextButtonStateTextMap[State.Licemse] = LicenseButtonText.Replace("&", "&&");
+                NextButtonStateTextMap[State.License] = LicenseButtonText.Replace("&", "&&");
 
                 PreviousButton = new CustomButton(buttonsTextFontFamily, FooterTextSizeEm, FontStyle.Regular, "< Previous",
                     LeftButtonRectangle.Location, LeftButtonRectangle.Size)
@@ -209,7 +209,7 @@ namespace installer
                 var InitState = new StateLL(State.Welcome);
                 var FinishState = new StateLL(State.Finish);
                 var InstallingState = new StateLL(State.Installing);
-                var LicenseState = new StateLL(State.Licemse);
+                var LicenseState = new StateLL(State.License);
 
                 InitState.Next = LicenseState;
                 LicenseState.Previous = InitState;
@@ -282,7 +282,7 @@ namespace installer
         private enum State
         {
             Welcome,
-            Licemse,
+            License,
             Installing,
             Finish
         }
