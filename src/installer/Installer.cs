@@ -876,7 +876,7 @@ namespace installer
             CloseProcess("melsania", TimeSpan.FromSeconds(30));
         }
 
-        public static void CloseProcess(string processName, TimeSpan closeTimeuot)
+        public static void CloseProcess(string processName, TimeSpan closeTimeout)
         {
             Logger.Info("Closing processes with name " + processName);
             var processes = Process.GetProcessesByName(processName);
@@ -898,7 +898,7 @@ namespace installer
 
                 var closedOnTime = false;
                 var delayTries = 5;
-                var delayTriesDelay = Convert.ToInt32(closeTimeuot.TotalMilliseconds / delayTries);
+                var delayTriesDelay = Convert.ToInt32(closeTimeout.TotalMilliseconds / delayTries);
                 for (var i = 0; i < delayTries; i++)
                 {
                     if (p.HasExited)
