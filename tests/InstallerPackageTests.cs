@@ -53,7 +53,7 @@ namespace tests {
         [Fact]
         public void SavedInstallPreferencesArePendingForTheApplication() {
             RegistryUtils.GetSetInstanceId();
-            I164Utils.SaveInstallPreferences(new InstallPreferences(false, true, true));
+            InstallPreferencesUtils.SaveInstallPreferences(new InstallPreferences(false, true, true));
 
             string launchOnStartup = null;
             RegistryUtils.HandleInstallPreference("ip_startup", v => launchOnStartup = v);

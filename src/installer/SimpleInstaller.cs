@@ -354,7 +354,7 @@ namespace installer
         {
             try
             {
-                I164Utils.SaveInstallPreferences(_installPreferences);
+                InstallPreferencesUtils.SaveInstallPreferences(_installPreferences);
             }
             catch (Exception e)
             {

@@ -1,7 +1,8 @@
 namespace Melsania.AppDomainUtils {
 
     /// <summary>
-    /// The choices made in the setup wizard, saved by I164Utils for the application to apply.
+    /// The choices made in the setup wizard, saved by InstallPreferencesUtils for the application
+    /// to apply.
     /// </summary>
     public class InstallPreferences {
         public bool LaunchOnStartup { get; set; }

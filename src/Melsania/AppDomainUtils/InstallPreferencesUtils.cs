@@ -1,5 +1,5 @@
 namespace Melsania.AppDomainUtils {
-    public class I164Utils {
+    public class InstallPreferencesUtils {
 
         private const string LaunchOnStartupPreferenceName = "ip_startup";
         private const string SecureSearchPreferenceName = "ip_secsearch";
