@@ -198,9 +198,8 @@ namespace installer
             Logger.Info("*** Uninstalling");
             try
             {
-                var uninstallInternal = UninstallInternal();
                 var uninstallErrors = new StringBuilder();
-                foreach (var pair in uninstallInternal)
+                foreach (var pair in UninstallInternal())
                 {
                     uninstallErrors.Append(pair.Key).Append(": ").Append(pair.Value).Append("\n");
                 }
@@ -426,8 +425,7 @@ namespace installer
         public static void RemoveTaskSchedulerEntry()
         {
             Logger.Info("* Removing task scheduler entry");
-            var taskName = SchedulerTaskPlannedName;
-            LaunchProcess("schtasks.exe", "/delete /TN \"" + taskName + "\" /f", Configuration.ProcessLaunchMaxDuration);
+            LaunchProcess("schtasks.exe", "/delete /TN \"" + SchedulerTaskPlannedName + "\" /f", Configuration.ProcessLaunchMaxDuration);
         }
 
         private const string BootHookRegistryKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
@@ -551,7 +549,7 @@ namespace installer
         public static void RemoveUninstallEntry()
         {
             Logger.Info("START - removing uninstall entry");
-            using (var uninstallRegistryKey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\", true))
+            using (var uninstallRegistryKey = Registry.CurrentUser.OpenSubKey(RegistryUtils.UninstallRegistryParenKeyPath, true))
             {
                 if (uninstallRegistryKey == null)
                 {
@@ -565,7 +563,7 @@ namespace installer
         public static void CreateUninstallEntry(bool isInstall, DateTime now)
         {
             Logger.Info("* Creating uninstall entry");
-            using (var uninstallRegistryKey = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\"))
+            using (var uninstallRegistryKey = Registry.CurrentUser.CreateSubKey(RegistryUtils.UninstallRegistryParenKeyPath))
             {
                 if (uninstallRegistryKey == null)
                 {
@@ -626,8 +624,7 @@ namespace installer
         public static void HookUpdaterToWindowsScheduler(DateTime dt)
         {
             Logger.Info("* Registering windows scheduler task");
-            var taskName = SchedulerTaskPlannedName;
-            var queryExitCode = LaunchProcess("schtasks.exe", "/Query /TN \"" + taskName + "\" /NH", Configuration.ProcessLaunchMaxDuration);
+            var queryExitCode = LaunchProcess("schtasks.exe", "/Query /TN \"" + SchedulerTaskPlannedName + "\" /NH", Configuration.ProcessLaunchMaxDuration);
             if (queryExitCode == 0)
             {
                 Logger.Info("[NOOP] Task already registered");
@@ -692,7 +689,6 @@ namespace installer
 
         public static void HookMelsaniaLaunchAtBoot()
         {
-            var taskName = SchedulerTaskPlannedName;
             var expectedConfiguration = "\"" + GetApplicationPath() + "\" boot-start";
             using (
                 var bootKey =
@@ -700,7 +696,7 @@ namespace installer
             )
             {
                 Logger.Info("* Hooking at boot (This can take a while, please be patient…)");
-                var keyValue = bootKey.GetValue(taskName);
+                var keyValue = bootKey.GetValue(SchedulerTaskPlannedName);
                 if (keyValue != null && keyValue.Equals(expectedConfiguration))
                 {
                     Logger.Info("[NOOP] already hooked at boot, noop");
@@ -708,7 +704,7 @@ namespace installer
                 }
 
                 Logger.Info("hooking at boot");
-                bootKey.SetValue(taskName, expectedConfiguration);
+                bootKey.SetValue(SchedulerTaskPlannedName, expectedConfiguration);
             }
         }
 
